@@ -239,7 +239,7 @@ namespace WinAmpControl
             }
             set
             {
-                if (PreAmp < 0 | PreAmp > 63) throw new Exception("PreAmpValue is out of range.");
+                if (value < 0 | value > 63) throw new Exception("PreAmpValue is out of range.");
                 int bruh = PreAmp;
                 SendMessage(hWndWinAMP, WM_USER, value, (int)UserMessages.SetEQData);
             }
