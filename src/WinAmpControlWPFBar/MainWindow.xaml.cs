@@ -48,7 +48,8 @@ namespace WinAmpControlWPFBar
         private void dispatcherTimer_Tick(object sender, EventArgs e)
         {
             trackName.Content = wa.SongTitle;
-            // The position is in seconds, while the slider's maximum is 300.
+            // The position is in seconds, and the slider's maximum follows the track's length.
+            trackSLider.Maximum = wa.TrackLength;
             trackSLider.Value = wa.TrackPosition;
            
         }
@@ -56,7 +57,8 @@ namespace WinAmpControlWPFBar
 
         private void trackSLider_MouseUp(object sender, MouseButtonEventArgs e)
         {
-            // Seeking happens on MouseUp, so it runs once on release rather than on every move.
+            // Seeking happens on the button's release, so it runs once rather than on every move. It
+            // is PreviewMouseUp, since the slider's thumb and track buttons handle MouseUp.
             // The cast truncates to whole seconds.
             wa.SeekToPosition((int)trackSLider.Value);
         }
@@ -107,7 +109,9 @@ namespace WinAmpControlWPFBar
 
         private void eq1Slider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
-           
+            // All ten sliders share this handler: eq1Slider is band 0, up to eq10Slider at band 9.
+            Slider slider = (Slider)sender;
+            wa.SetEQ(int.Parse(slider.Name.Replace("eq", "").Replace("Slider", "")) - 1, (int)slider.Value);
         }
 
         private void balanceSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
@@ -119,7 +123,8 @@ namespace WinAmpControlWPFBar
 
         private void onTopCheckBox_Checked(object sender, RoutedEventArgs e)
         {
-            
+            // Checked and Unchecked both come here.
+            Topmost = onTopCheckBox.IsChecked == true;
         }
     }
 }
