@@ -94,6 +94,11 @@ static long long position(void)
     return s.pos + (s.status == 1 ? now_ms() - s.since : 0);
 }
 
+static unsigned int little_endian32(const unsigned char *b)
+{
+    return b[0] | b[1] << 8 | b[2] << 16 | (unsigned int)b[3] << 24;
+}
+
 /* The current track's length in seconds, from its WAV header: data bytes over byte rate. */
 static int track_length(void)
 {
@@ -103,12 +108,12 @@ static int track_length(void)
     if (s.count == 0 || !(w = fopen(s.files[s.track], "rb"))) return -1;
     fseek(w, 12, SEEK_SET);
     while (fread(h, 1, 8, w) == 8) {
-        size = h[4] | h[5] << 8 | h[6] << 16 | (unsigned int)h[7] << 24;
+        size = little_endian32(h + 4);
         if (!memcmp(h, "data", 4)) break;
         if (!memcmp(h, "fmt ", 4)) {
             fseek(w, 8, SEEK_CUR);
             fread(h, 1, 4, w);
-            rate = h[0] | h[1] << 8 | h[2] << 16 | (unsigned int)h[3] << 24;
+            rate = little_endian32(h);
             size -= 12;
         }
         fseek(w, size + (size & 1), SEEK_CUR);
