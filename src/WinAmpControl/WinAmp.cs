@@ -313,8 +313,8 @@ namespace WinAmpControl
                     RightVolume = (Volume & 0xFFFF0000) / 0x10000;
                     Volume = LeftVolume;
                 }
-                // Only the low 8 bits are returned, so the result is always 0-255.
-                return (int)Volume & 0xFF;
+                // The high byte of the 16-bit level is returned, so the result is always 0-255.
+                return (int)Volume >> 8;
             }
             set
             {
@@ -371,14 +371,14 @@ namespace WinAmpControl
 
                 string local_result;
                 // The version is formatted as hex. For example, 0x5066 becomes "5066" and then
-                // "5.06.66". Fewer than four hex digits gives "Unknown".
+                // "5.06.6". Fewer than four hex digits gives "Unknown".
                 string local_version_string = (local_version_int).ToString("X");
                 if (local_version_string.Length > 3)
                 {
                     local_version_string = (local_version_int).ToString("X");
                     local_result = (local_version_string.Substring(0, 1) + ".");
                     local_result = (local_result + local_version_string.Substring(1, 2) + ".");
-                    local_result = (local_result + local_version_string.Substring(2, local_version_string.Length - 2));
+                    local_result = (local_result + local_version_string.Substring(3, local_version_string.Length - 3));
                     return local_result;
                 }
                 else
@@ -428,10 +428,10 @@ namespace WinAmpControl
                 if (!m_WinAmpPath.Equals("")) return m_WinAmpPath;
 
                 // Try to lookup the app in the registry first
-                string path = (string)Registry.ClassesRoot.OpenSubKey("Applications").OpenSubKey("Winamp.exe").OpenSubKey("shell").OpenSubKey("open").OpenSubKey("command").GetValue("");
+                string path = (string)Registry.ClassesRoot.OpenSubKey("Applications")?.OpenSubKey("Winamp.exe")?.OpenSubKey("shell")?.OpenSubKey("open")?.OpenSubKey("command")?.GetValue("") ?? "";
                 // Strips the trailing " \"%1\"" argument placeholder before the remaining quotes
                 // are removed.
-                if (path.Substring(path.Length - 5, 5).Equals(" \"%1\"")) path = path.Substring(0, path.Length - 5);
+                if (path.EndsWith(" \"%1\"")) path = path.Substring(0, path.Length - 5);
                 path = path.Replace(vbQuote, "");
                 if (File.Exists(path))
                 {
@@ -497,7 +497,10 @@ namespace WinAmpControl
             }
             else
             {
-                string[] directories = System.IO.Directory.GetDirectories(path);
+                string[] directories;
+                // A folder that can't be read is skipped.
+                try { directories = System.IO.Directory.GetDirectories(path); }
+                catch (UnauthorizedAccessException) { return ""; }
                 for (int i = 0; i < directories.Length; i++)
                 {
                     result = FindFile(filename, directories[i]);
@@ -517,6 +520,7 @@ namespace WinAmpControl
             psi.WindowStyle = WindowStyle;
             p.StartInfo = psi;
             p.Start();
+            p.Dispose();
         }
 
         #endregion

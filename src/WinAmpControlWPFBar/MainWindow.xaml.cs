@@ -48,9 +48,11 @@ namespace WinAmpControlWPFBar
         private void dispatcherTimer_Tick(object sender, EventArgs e)
         {
             trackName.Content = wa.SongTitle;
-            // The position is in seconds, and the slider's maximum follows the track's length.
+            // The position is in seconds, and the slider's maximum follows the track's length. While
+            // the user holds the slider, its thumb or track button has the mouse captured and the
+            // position is left alone, so the release seeks to the user's spot.
             trackSLider.Maximum = wa.TrackLength;
-            trackSLider.Value = wa.TrackPosition;
+            if (!trackSLider.IsMouseCaptureWithin) trackSLider.Value = wa.TrackPosition;
            
         }
 

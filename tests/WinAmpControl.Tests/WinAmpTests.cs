@@ -130,12 +130,27 @@ namespace WinAmpControl.Tests
         public void VersionIsFormattedFromTheHexNumber()
         {
             // The stand-in reports 0x5066.
-            Assert.Equal("5.06.66", StartPlayer().Version);
+            Assert.Equal("5.06.6", StartPlayer().Version);
         }
 
         [Fact]
-        public void WinAmpPathComesFromTheRegistryAndKeepsOnlyAnExistingFile()
+        public void WinAmpPathTriesTheRegistryThenTheDefaultLocationAndKeepsOnlyAnExistingFile()
         {
+            // Without the registry key, the default location is tried. Off Windows its path is one
+            // file name, here in the test's folder.
+            string defaultPath = "C:\\Program Files\\WinAmp\\WinAmp.exe";
+            string saved = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = folder;
+            try
+            {
+                File.WriteAllText(defaultPath, "");
+                Assert.Equal(defaultPath, new WinAmp().WinAmpPath);
+            }
+            finally
+            {
+                Environment.CurrentDirectory = saved;
+            }
+
             string key = @"Applications\Winamp.exe\shell\open\command";
             using (var command = Microsoft.Win32.Registry.ClassesRoot.CreateSubKey(key))
                 command.SetValue("", "\"" + Player + "\" \"%1\"");
