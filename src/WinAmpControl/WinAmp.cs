@@ -186,9 +186,9 @@ namespace WinAmpControl
             get
             {
                 // Adds 1 for the terminating null, so the buffer holds the whole title.
-                int hWnd = GetWindowTextLength(hWndWinAMP) + 1;
-                StringBuilder buff = new StringBuilder(hWnd);
-                GetWindowText(hWndWinAMP, buff, hWnd);
+                int length = GetWindowTextLength(hWndWinAMP) + 1;
+                StringBuilder buff = new StringBuilder(length);
+                GetWindowText(hWndWinAMP, buff, length);
                 string title = buff.ToString();
                 // IndexOf returns -1 when there is no ". ", so idx is 1 and an empty title is
                 // returned. For example, "3. Artist - Song - Winamp" gives "Artist - Song".
@@ -240,7 +240,8 @@ namespace WinAmpControl
             set
             {
                 if (value < 0 | value > 63) throw new Exception("PreAmpValue is out of range.");
-                int bruh = PreAmp;
+                // Reading PreAmp selects index 10, so the write after it sets the preamp.
+                _ = PreAmp;
                 SendMessage(hWndWinAMP, WM_USER, value, (int)UserMessages.SetEQData);
             }
         }
@@ -288,7 +289,6 @@ namespace WinAmpControl
         {
             get
             {
-                int ret;
                 uint SupportFlags, Volume, LeftVolume, RightVolume;
 
                 WAVEOUTCAPS woc = new WAVEOUTCAPS();
@@ -296,13 +296,13 @@ namespace WinAmpControl
 
                 // Device -1 addresses the default output device. The caps decide whether the
                 // volume word holds one channel or two.
-                ret = (int)waveOutGetDevCaps(-1, ref woc, Marshal.SizeOf(woc));
+                waveOutGetDevCaps(-1, ref woc, Marshal.SizeOf(woc));
                 if ((woc.dwSupport & WAVECAPS_LRVOLUME) == WAVECAPS_LRVOLUME)
-                    SupportFlags = (uint)0x02;
+                    SupportFlags = 0x02;
                 else
-                    SupportFlags = (uint)0x01;
+                    SupportFlags = 0x01;
 
-                ret = (int)waveOutGetVolume(-1, out Volume);
+                waveOutGetVolume(-1, out Volume);
                 if (SupportFlags == 0x01)
                     Volume = Volume & 0xFFFF;
                 else
@@ -367,19 +367,18 @@ namespace WinAmpControl
         {
             get
             {
-                int local_version_int = SendMessage(hWndWinAMP, WM_USER, 0, (int)UserMessages.GetVersion);
+                int version = SendMessage(hWndWinAMP, WM_USER, 0, (int)UserMessages.GetVersion);
 
-                string local_result;
+                string result;
                 // The version is formatted as hex. For example, 0x5066 becomes "5066" and then
                 // "5.06.6". Fewer than four hex digits gives "Unknown".
-                string local_version_string = (local_version_int).ToString("X");
-                if (local_version_string.Length > 3)
+                string hex = version.ToString("X");
+                if (hex.Length > 3)
                 {
-                    local_version_string = (local_version_int).ToString("X");
-                    local_result = (local_version_string.Substring(0, 1) + ".");
-                    local_result = (local_result + local_version_string.Substring(1, 2) + ".");
-                    local_result = (local_result + local_version_string.Substring(3, local_version_string.Length - 3));
-                    return local_result;
+                    result = hex.Substring(0, 1) + ".";
+                    result = result + hex.Substring(1, 2) + ".";
+                    result = result + hex.Substring(3, hex.Length - 3);
+                    return result;
                 }
                 else
                     return "Unknown";
@@ -412,11 +411,10 @@ namespace WinAmpControl
         public void Start(bool wait)
         {
             StartWinAmp("", ProcessWindowStyle.Normal);
-            // One tick is 100 ns, so 1000000000 / 10 = 1e8 ticks is 10 seconds. The loop polls
-            // every 100 ms until the window appears.
+            // The loop polls every 100 ms until the window appears, for at most 10 seconds.
             long start = DateTime.Now.Ticks;
             if (wait == true)
-                while (!FindWindow() && (DateTime.Now.Ticks - start) < 1000000000 / 10)
+                while (!FindWindow() && (DateTime.Now.Ticks - start) < 10 * TimeSpan.TicksPerSecond)
                     Thread.Sleep(100);
         }
 
@@ -478,7 +476,6 @@ namespace WinAmpControl
 
         #region Private Methods
 
-        [STAThread]
         private static string FindFile(string filename)
         {
             return FindFile(filename, "C:\\");
