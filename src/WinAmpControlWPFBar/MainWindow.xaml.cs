@@ -23,7 +23,7 @@ namespace WinAmpControlWPFBar
         {
             InitializeComponent();
             // The bar spans the full width of the primary screen.
-            Window.Width = SystemParameters.PrimaryScreenWidth; // WIDTH
+            Window.Width = SystemParameters.PrimaryScreenWidth;
 
             DispatcherTimer dispatcherTimer = new DispatcherTimer();
             dispatcherTimer.Tick += new EventHandler(dispatcherTimer_Tick);
@@ -51,27 +51,27 @@ namespace WinAmpControlWPFBar
             // The position is in seconds, and the slider's maximum follows the track's length. While
             // the user holds the slider, its thumb or track button has the mouse captured and the
             // position is left alone, so the release seeks to the user's spot.
-            trackSLider.Maximum = wa.TrackLength;
-            if (!trackSLider.IsMouseCaptureWithin) trackSLider.Value = wa.TrackPosition;
+            trackSlider.Maximum = wa.TrackLength;
+            if (!trackSlider.IsMouseCaptureWithin) trackSlider.Value = wa.TrackPosition;
            
         }
 
 
-        private void trackSLider_MouseUp(object sender, MouseButtonEventArgs e)
+        private void trackSlider_PreviewMouseUp(object sender, MouseButtonEventArgs e)
         {
             // Seeking happens on the button's release, so it runs once rather than on every move. It
             // is PreviewMouseUp, since the slider's thumb and track buttons handle MouseUp.
             // The cast truncates to whole seconds.
-            wa.SeekToPosition((int)trackSLider.Value);
+            wa.SeekToPosition((int)trackSlider.Value);
         }
 
-        private void volSLider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+        private void volSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
             // The scroll bar's range of 0-255 matches the range the Volume setter accepts.
             wa.Volume = (int)volSlider.Value;
         }
 
-        private void ResizeGrip_MouseDown(object sender, MouseButtonEventArgs e)
+        private void ResizeGrip_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             this.DragMove();
             // After a drag the bar is pinned back to the left edge, so it stays flush with the
@@ -84,7 +84,7 @@ namespace WinAmpControlWPFBar
             Close();
         }
 
-        private void privButton_Click(object sender, RoutedEventArgs e)
+        private void prevButton_Click(object sender, RoutedEventArgs e)
         {
             wa.PrevTrack();
         }
@@ -109,7 +109,7 @@ namespace WinAmpControlWPFBar
             wa.NextTrack();
         }
 
-        private void eq1Slider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+        private void eqSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
             // All ten sliders share this handler: eq1Slider is band 0, up to eq10Slider at band 9.
             Slider slider = (Slider)sender;
